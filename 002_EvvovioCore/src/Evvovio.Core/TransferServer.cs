@@ -72,8 +72,8 @@ public sealed class TransferServer : IAsyncDisposable
         app = builder.Build();
         app.MapGet("/api/localsend/v2/info", () => Results.Json(Info()));
         app.MapPost("/api/localsend/v2/register", () => Results.Json(Info()));
-        app.MapPost("/api/localsend/v2/prepare-upload", PrepareAsync);
-        app.MapPost("/api/localsend/v2/upload", UploadAsync);
+        app.MapPost("/api/localsend/v2/prepare-upload", (Delegate)PrepareAsync);
+        app.MapPost("/api/localsend/v2/upload", (Delegate)UploadAsync);
         app.MapPost("/api/localsend/v2/cancel", (HttpContext ctx) => {
             string id = ctx.Request.Query["sessionId"].ToString();
             if (!sessions.TryGetValue(id, out var s) || s.Address != Address(ctx)) return Results.StatusCode(403);
