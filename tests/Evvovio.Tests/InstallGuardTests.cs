@@ -16,10 +16,10 @@ public class InstallGuardTests
     }
 
     // Writes a payload into a fresh stage and a manifest for it; returns (stage, manifest).
-    (string, string) Stage(string name, string content, params string[] extraLines)
+    (string, string) Stage(string name, string content)
     {
         string stage = Target + ".stage-" + name, manifest = Path.Combine(root, name + ".txt");
-        Assert.Equal((0, "Ready"), Run("prepare", Target, stage, ManifestFor(manifest, content, extraLines)));
+        Assert.Equal((0, "Ready"), Run("prepare", Target, stage, ManifestFor(manifest, content)));
         File.WriteAllText(Path.Combine(stage, "EvvovioTransfer.exe"), content);
         return (stage, manifest);
     }
