@@ -107,7 +107,7 @@ public sealed class TransferServer : IAsyncDisposable
     }
     private async Task<IResult> PrepareAsync(HttpContext ctx)
     {
-        string address = Address(ctx), folder = Destination; Dictionary<string, Slot> prepared;
+        string address = Address(ctx), folder = Destination;
         await negotiation.WaitAsync();
         try
         {
@@ -132,8 +132,7 @@ public sealed class TransferServer : IAsyncDisposable
             if (!allowed) return Results.StatusCode(403);
             string id = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
             sessions[id] = new Session(address, folder, offered);
-            prepared = sessions[id].Files;
-            var files = prepared.ToDictionary(x => x.Key, x => x.Value.Token);
+            var files = sessions[id].Files.ToDictionary(x => x.Key, x => x.Value.Token);
             return Results.Json(new { sessionId = id, files });
         }
         catch ( Exception ex) when (ex is IOException or ArgumentException or InvalidOperationException or JsonException or OverflowException) { return Results.BadRequest(); }
