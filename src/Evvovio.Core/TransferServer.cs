@@ -64,11 +64,11 @@ public sealed class TransferServer : IAsyncDisposable
         Directory.CreateDirectory(Destination);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-       builder.WebHost.ConfigureKestrel(k => {
-           k.AddServerHeader = false; k.Limits.MaxRequestBodySize = 1024 * 1024;
-           k.Limits.MaxConcurrentConnections = 32; k.Limits.RequestHeadersTimeout = TimeSpan.FromSeconds(15);
-           k.ListenAnyIP(Port, o => { o.Protocols = HttpProtocols.Http1; o.UseHttps(certificate); });
-           });
+        builder.WebHost.ConfigureKestrel(k => {
+            k.AddServerHeader = false; k.Limits.MaxRequestBodySize = 1024 * 1024;
+            k.Limits.MaxConcurrentConnections = 32; k.Limits.RequestHeadersTimeout = TimeSpan.FromSeconds(15);
+            k.ListenAnyIP(Port, o => { o.Protocols = HttpProtocols.Http1; o.UseHttps(certificate); });
+        });
         app = builder.Build();
         app.MapGet("/api/localsend/v2/info", () => Results.Json(Info()));
         app.MapPost("/api/localsend/v2/register", () => Results.Json(Info()));
@@ -135,7 +135,7 @@ public sealed class TransferServer : IAsyncDisposable
             var files = sessions[id].Files.ToDictionary(x => x.Key, x => x.Value.Token);
             return Results.Json(new { sessionId = id, files });
         }
-        catch ( Exception ex) when (ex is IOException or ArgumentException or InvalidOperationException or JsonException or OverflowException) { return Results.BadRequest(); }
+        catch (Exception ex) when (ex is IOException or ArgumentException or InvalidOperationException or JsonException or OverflowException) { return Results.BadRequest(); }
         finally { negotiation.Release(); }
     }
     private async Task<IResult> UploadAsync(HttpContext ctx)
@@ -214,7 +214,7 @@ public sealed class TransferServer : IAsyncDisposable
         try
         {
             using var sender = new UdpClient(new IPEndPoint(IPAddress.Parse(local), 0));
-                sender.Ttl = 1;
+            sender.Ttl = 1;
             await sender.SendAsync(bytes, new IPEndPoint(IPAddress.Parse("224.0.0.167"), Port), lifetime.Token);
         }
         catch (SocketException) { }

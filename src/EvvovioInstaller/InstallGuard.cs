@@ -68,7 +68,7 @@ public static class InstallGuard
         {
             var p=Path.Combine(stage,e.Name);if(!File.Exists(p)||new FileInfo(p).Length!=e.Length)throw new InstallError(13,"Incomplete payload: "+e.Name);
             using(var s=File.OpenRead(p))using(var h=SHA256.Create())
-            {var val=BitConverter.ToString(h.ComputeHash(s)).Replace("-","");if(!val.Equals(e.Hash,StringComparison.OrdinalIgnoreCase))throw new InstallError(13,"Payload hash mismatch: "+e.Name);}            
+            {var val=BitConverter.ToString(h.ComputeHash(s)).Replace("-","");if(!val.Equals(e.Hash,StringComparison.OrdinalIgnoreCase))throw new InstallError(13,"Payload hash mismatch: "+e.Name);}
         }
         Log("Verified "+entries.Count+" payload files");
     }
